@@ -110,10 +110,9 @@ namespace PrineVia.Calibration3D
         {
             int idx;
 
-            // The bounds test accepts x == FovWidth and y == FovHeight; such points compute an
-            // index past the row or the last pixel, and any out-of-range write surfaces from the
-            // array as an ArgumentException.
-            if (this.FovWidth < 0 || this.FovHeight < 0 || x > this.FovWidth || y > this.FovHeight)
+            // Points from x == FovWidth or y == FovHeight on lie outside the field of view; any
+            // other out-of-range write surfaces from the array as an ArgumentException.
+            if (this.FovWidth < 0 || this.FovHeight < 0 || x >= this.FovWidth || y >= this.FovHeight)
             {
                 throw new ArgumentException(
                     string.Format("Class:{0}\r\nMethod:{1}\r\nDetail: Argument Exception!\nX is {2},Y is {3}, FovWidth is {4}, FovHeight is {5}"
@@ -173,9 +172,9 @@ namespace PrineVia.Calibration3D
             bool check;
             double a, b, c,height;
 
-            // Same inclusive bounds as SetABC; an index beyond the arrays is caught below and
-            // rethrown as ArgumentException.
-            check = (x <= this.FovWidth && y <= this.FovHeight && this.FovWidth > 0 && this.FovHeight > 0);
+            // Same bounds as SetABC; an index beyond the arrays is caught below and rethrown as
+            // ArgumentException.
+            check = (x < this.FovWidth && y < this.FovHeight && this.FovWidth > 0 && this.FovHeight > 0);
             if (!check)
             {
                 throw new ArgumentException(string.Format("Class:{0}.\r\nMethod:{1}.\r\nDetail: Argument Error!\nX is {2}, Y is {3}, FovWidth is {4}, FovHeight is {5}", 
@@ -267,8 +266,6 @@ namespace PrineVia.Calibration3D
             }
             filePath = Path.Combine(folderPath,lightingPMP3DType.ToString());
 
-            // The message reports the folder even when the folder exists and only the file is
-            // missing.
             check = File.Exists(filePath);
             if (!check)
             {
@@ -278,7 +275,7 @@ namespace PrineVia.Calibration3D
                                                     ,
                                                     MethodBase.GetCurrentMethod().DeclaringType
                                                     , MethodBase.GetCurrentMethod().Name,
-                                                    string.Format("Directory:{0} is not existing!", folderPath)));
+                                                    string.Format("File:{0} is not existing!", filePath)));
             }
             // Deserialize File. throw exception.
             try
@@ -324,10 +321,10 @@ namespace PrineVia.Calibration3D
             }
 
             this.PhaseToHeightParmList = new List<PhaseToHeightParm>();
-            // The list is rebuilt empty before this loop, so the loop body never runs and the copy
-            // ends with no phase-to-height entries whatever the source holds.
-            for (int i = 0; i < this.PhaseToHeightParmList.Count; i++)
+            // Each source entry is copied into a new entry of this list.
+            for (int i = 0; i < cali3DParm.PhaseToHeightParmList.Count; i++)
             {
+                this.PhaseToHeightParmList.Add(new PhaseToHeightParm(this.FovWidth, this.FovHeight, cali3DParm.PhaseToHeightParmList[i].Description));
                 this.PhaseToHeightParmList[i].DeepCloneFrom(cali3DParm.PhaseToHeightParmList[i]);
             }
 

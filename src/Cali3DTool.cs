@@ -689,14 +689,14 @@ namespace PrineVia.Calibration3D
                 {
                     if (_tempPhase <= FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg[kernel])
                     {
-                        throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, string.Format("PMP Kernel: {0}\naverage phase[{1}] of the fitting layer[index: {2}]\nmust be above\naverage phase[{3}] of the fitting layer[index: {4}]!", (UnwrappingSettings.InterpolationKernelType)(kernel + 1), FittingLayerColl[layerTemp - 1].CompensatedUnwrappedPhaseAvg, layerTemp - 1, FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg, layerTemp)));
+                        throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, string.Format("PMP Kernel: {0}\naverage phase[{1}] of the fitting layer[index: {2}]\nmust be above\naverage phase[{3}] of the fitting layer[index: {4}]!", (UnwrappingSettings.InterpolationKernelType)(kernel + 1), FittingLayerColl[layerTemp - 1].CompensatedUnwrappedPhaseAvg[kernel], layerTemp - 1, FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg[kernel], layerTemp)));
                     }
 
                     // A drop larger than 2π between neighbouring layers means an uncorrected cycle
                     // jump.
                     if (_tempPhase - FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg[kernel] > Math.PI * 2)
                     {
-                        throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, string.Format("PMP Kernel: {0}\naverage phase[{1}] of the fitting layer[index: {2}]\ncan not be 2PI more than\naverage phase[{3}] of the fitting layer[index: {4}]!", (UnwrappingSettings.InterpolationKernelType)(kernel + 1), FittingLayerColl[layerTemp - 1].CompensatedUnwrappedPhaseAvg, layerTemp - 1, FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg, layerTemp)));
+                        throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, string.Format("PMP Kernel: {0}\naverage phase[{1}] of the fitting layer[index: {2}]\ncan not be 2PI more than\naverage phase[{3}] of the fitting layer[index: {4}]!", (UnwrappingSettings.InterpolationKernelType)(kernel + 1), FittingLayerColl[layerTemp - 1].CompensatedUnwrappedPhaseAvg[kernel], layerTemp - 1, FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg[kernel], layerTemp)));
                     }
 
                     _tempPhase = FittingLayerColl[layerTemp].CompensatedUnwrappedPhaseAvg[kernel];
@@ -777,7 +777,7 @@ namespace PrineVia.Calibration3D
                                 _cnt = _cnt + 1;
                             }
 
-                            _upperLayer[kernel] = _upperLayer[kernel] - _cnt;
+                            _upperLayer[kernel] = _lowerLayer[kernel] - _cnt;
                         }
                         else if (_upperTemp - _lowerTemp <= 0)
                         {

@@ -102,8 +102,8 @@ namespace PrineVia.Calibration3D
                 {
                     throw new ArgumentException(string.Format("\r\nClass: {0}\r\nMethod: {1}!\r\nDetail: {2}",
                         MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, 
-                        "index[{0}] must be in [0, unwrapping rows:{1} * columns:{2}]", 
-                        index, this._unwrappingSetting.IndependantGridRowCnt, this._unwrappingSetting.IndependantGridColCnt));
+                        string.Format("index[{0}] must be in [0, unwrapping rows:{1} * columns:{2}]", 
+                        index, this._unwrappingSetting.IndependantGridRowCnt, this._unwrappingSetting.IndependantGridColCnt)));
                 }
                 return this._compensatedCyclePhaseNum[index];
             }
@@ -119,8 +119,8 @@ namespace PrineVia.Calibration3D
                 {
                     throw new ArgumentException(string.Format("\r\nClass: {0}\r\nMethod: {1}!\r\nDetail: {2}",
                         MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name,
-                        "index[{0}] must be in [0, unwrapping rows:{1} * columns:{2}]",
-                        index, this._unwrappingSetting.IndependantGridRowCnt, this._unwrappingSetting.IndependantGridColCnt));
+                        string.Format("index[{0}] must be in [0, unwrapping rows:{1} * columns:{2}]",
+                        index, this._unwrappingSetting.IndependantGridRowCnt, this._unwrappingSetting.IndependantGridColCnt)));
                 }
                 this._compensatedCyclePhaseNum[index] = value;
                 // The setter keeps three per-grid arrays in step: the cycle count, its phase value
@@ -328,14 +328,16 @@ namespace PrineVia.Calibration3D
         {
             try
             {
-                for (int independentGridIdx = 0; independentGridIdx < _unwrappingSetting.IndependantGridCnt; independentGridIdx++)
+                // One grid, slot 0, when the grids are not independent.
+                int indpRowCnt = _unwrappingSetting.IsGridIndependant ? _unwrappingSetting.IndependantGridRowCnt : 1;
+                int indpColCnt = _unwrappingSetting.IsGridIndependant ? _unwrappingSetting.IndependantGridColCnt : 1;
+                for (int pixelIdx = 0; pixelIdx < UnwrappedPhase.Length; pixelIdx++)
                 {
-                    for (int pixelIdx = 0; pixelIdx < UnwrappedPhase.Length; pixelIdx++)
-                    {
-                        // Adds the grid's cycle phase value to the unwrapped phase pixel by pixel.
-                        CompensatedUnwrappedPhase[pixelIdx] = UnwrappedPhase[pixelIdx] + CompensatedCyclePhaseVal[independentGridIdx];
-                    }   // end for pixelIdx
-                }   // end for independentGridIdx
+                    // Adds the cycle phase value of the pixel's own grid, with the grid bounds of
+                    // CalcUnwrappedPhaseAvg: the remainder goes to the last grid row and column.
+                    int independentGridIdx = Math.Min(pixelIdx / Width / (Height / indpRowCnt), indpRowCnt - 1) * indpColCnt + Math.Min(pixelIdx % Width / (Width / indpColCnt), indpColCnt - 1);
+                    CompensatedUnwrappedPhase[pixelIdx] = UnwrappedPhase[pixelIdx] + CompensatedCyclePhaseVal[independentGridIdx];
+                }   // end for pixelIdx
             }
             catch (Exception e)
             {
