@@ -110,8 +110,8 @@ namespace PrineVia.Calibration3D
         {
             int idx;
 
-            // Points from x == FovWidth or y == FovHeight on lie outside the field of view; any
-            // other out-of-range write surfaces from the array as an ArgumentException.
+            // Points from x == FovWidth or y == FovHeight on lie outside the field of view; an
+            // index past the arrays surfaces from them as an ArgumentException.
             if (this.FovWidth < 0 || this.FovHeight < 0 || x >= this.FovWidth || y >= this.FovHeight)
             {
                 throw new ArgumentException(
