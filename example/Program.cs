@@ -33,16 +33,8 @@ namespace PrineVia.Calibration3D.Example
                     {
                         for (int col = 0; col < tool.FovWidth; col++)
                         {
-                            layer.UnwrappedPhase[row * tool.FovWidth + col] = (float)GetPhase(col, row, -layer.LayerHeight);
-                        }
-                    }
-
-                    // The highest layer is one whole cycle off.
-                    if (0 == i)
-                    {
-                        for (int p = 0; p < layer.UnwrappedPhase.Length; p++)
-                        {
-                            layer.UnwrappedPhase[p] += (float)(2 * Math.PI);
+                            // The highest layer is one whole cycle off.
+                            layer.UnwrappedPhase[row * tool.FovWidth + col] = (float)(GetPhase(col, row, -layer.LayerHeight) + (0 == i ? 2 * Math.PI : 0));
                         }
                     }
 
