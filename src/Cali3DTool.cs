@@ -304,6 +304,12 @@ namespace PrineVia.Calibration3D
                     FittingLayerColl.Add(new FittingLayer(FovWidth, FovHeight));
                 }
 
+                // A current index past the new layers goes back to the first layer.
+                if (this._currentFittingLayerIndex > LowestFittingLayerIndex)
+                {
+                    this._currentFittingLayerIndex = 0;
+                }
+
                 this.FittingLayerOffsetArr = new int[this._fittingLayerCount];
             }
             get
@@ -665,8 +671,15 @@ namespace PrineVia.Calibration3D
             try
             {
                 //创建拟合层数据
-                FittingLayerDist = layerDist;
+                // A shorter distance goes in before the count and a longer one after it, so each
+                // setter checks the Z range with a partner that still fits.
+                if (layerDist < this._fittingLayerDist)
+                {
+                    FittingLayerDist = layerDist;
+                }
+
                 FittingLayerCount = layerCount;
+                FittingLayerDist = layerDist;
             }
             catch (Exception ex)
             {

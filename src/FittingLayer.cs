@@ -467,11 +467,14 @@ namespace PrineVia.Calibration3D
                 // The font is 20% of the shorter side, for example 96 for 640 x 480. The text
                 // origin is shifted left and up by that size so "NA" sits near the center.
                 var fontSize = (int)(0.2 * Math.Min(Width, Height));
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height);
-                CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
-                        Height / 2 - fontSize, bmp,
-                        new System.Drawing.Font("Arial", fontSize), new System.Drawing.SolidBrush(System.Drawing.Color.Red));
-                return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height))
+                using (System.Drawing.Font font = new System.Drawing.Font("Arial", fontSize))
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.Red))
+                {
+                    CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
+                            Height / 2 - fontSize, bmp, font, brush);
+                    return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                }
             }
             // Stretches the phase range linearly to 0 to 255 for display only. Absolute phase
             // values are lost in the preview.
@@ -488,11 +491,14 @@ namespace PrineVia.Calibration3D
             if (null == this.CompensatedUnwrappedPhase)
             {
                 var fontSize = (int)(0.2 * Math.Min(Width, Height));
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height);
-                CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
-                        Height / 2 - fontSize, bmp,
-                        new System.Drawing.Font("Arial", fontSize), new System.Drawing.SolidBrush(System.Drawing.Color.Red));
-                return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height))
+                using (System.Drawing.Font font = new System.Drawing.Font("Arial", fontSize))
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.Red))
+                {
+                    CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
+                            Height / 2 - fontSize, bmp, font, brush);
+                    return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                }
             }
             var linearedUnwrappedPhase = CvMatTool.LinearMappingInRange(this.CompensatedUnwrappedPhase, Height, Width, 0, 255);
             var bArr = CvMatTool.ToByte(linearedUnwrappedPhase, Height, Width);
@@ -506,11 +512,14 @@ namespace PrineVia.Calibration3D
             if (null == this.CompensatedUnwrappedPhaseFromFitting)
             {
                 var fontSize = (int)(0.2 * Math.Min(Width, Height));
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height);
-                CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
-                        Height / 2 - fontSize, bmp,
-                        new System.Drawing.Font("Arial", fontSize), new System.Drawing.SolidBrush(System.Drawing.Color.Red));
-                return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Width, Height))
+                using (System.Drawing.Font font = new System.Drawing.Font("Arial", fontSize))
+                using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.Red))
+                {
+                    CsImageTool.DrawStringToBitmap("NA", Width / 2 - fontSize,
+                            Height / 2 - fontSize, bmp, font, brush);
+                    return CsImageTool.GetBitmapSourceFromBitmap(bmp);
+                }
             }
             var linearedUnwrappedPhase = CvMatTool.LinearMappingInRange(this.CompensatedUnwrappedPhaseFromFitting, Height, Width, 0, 255);
             var bArr = CvMatTool.ToByte(linearedUnwrappedPhase, Height, Width);

@@ -15,7 +15,12 @@ namespace PrineVia.Calibration3D.Tests
             Cali3DTool tool = new Cali3DTool(64, 48, -750, 750, new LightingPMP3DType[] { LightingPMP3DType.X, LightingPMP3DType.Y });
             Assert.Equal(11, tool.FittingLayerCount);
 
+            tool.CurrentFittingLayerIndex = 10;
+
+            // Fewer layers further apart: 5 x 200 fits the new range, 11 x 200 would not.
             tool.UpdateHardwareParm(100, 60, -500, 500, new LightingPMP3DType[] { LightingPMP3DType.X, LightingPMP3DType.Y });
+            tool.UpdateFittingLayerParm(5, 200);
+            Assert.Same(tool.FittingLayerColl[0], tool.CurrentFittingLayer);
             tool.UpdateFittingLayerParm(5, 90);
             tool.CurrentPMP3DLighting = LightingPMP3DType.Y;
             tool.CurrentFittingLayerIndex = 4;
