@@ -10,7 +10,7 @@ namespace PrineVia.Calibration3D.Tests
     public class Cali3DParmTests
     {
         [Fact]
-        public void J6_TurnsAPhaseIntoAHeightAtAPixel()
+        public void TurnsAPhaseIntoAHeightAtAPixel()
         {
             Cali3DParm parm = new Cali3DParm(4, 3);
             parm.PhaseToHeightParmList.Add(new PhaseToHeightParm(4, 3, "d"));
@@ -26,7 +26,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J7_SavesAndLoadsACalibration()
+        public void SavesAndLoadsACalibration()
         {
             Cali3DParm parm = Calibration.CurrentParm(Calibration.MakeCalibratedTool());
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -55,7 +55,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J8_CopiesACalibrationWithEveryEntry()
+        public void CopiesACalibrationWithEveryEntry()
         {
             Cali3DParm parm = Calibration.CurrentParm(Calibration.MakeCalibratedTool());
             Cali3DParm copy = new Cali3DParm(1, 1);

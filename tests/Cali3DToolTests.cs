@@ -10,7 +10,7 @@ namespace PrineVia.Calibration3D.Tests
     public class Cali3DToolTests
     {
         [Fact]
-        public void J1_SetsUpHardwareLayersLightingAndCurrentLayer()
+        public void SetsUpHardwareLayersLightingAndCurrentLayer()
         {
             Cali3DTool tool = new Cali3DTool(64, 48, -750, 750, new LightingPMP3DType[] { LightingPMP3DType.X, LightingPMP3DType.Y });
             Assert.Equal(11, tool.FittingLayerCount);
@@ -48,7 +48,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J3_CompensatesCycleJumpsAboveTheReferenceFromTheAdjustedNeighbour()
+        public void CompensatesCycleJumpsAboveTheReferenceFromTheAdjustedNeighbour()
         {
             Cali3DTool tool = Calibration.MakeFlatTool(30, 9, 10, 5, 1);
 
@@ -86,7 +86,7 @@ namespace PrineVia.Calibration3D.Tests
         [Theory]
         [InlineData(Cali3DTool.FittingDataSourceType.FittingSurface)]
         [InlineData(Cali3DTool.FittingDataSourceType.RawData)]
-        public void J4_CalibratesTheCurrentLightingFromAllLayers(Cali3DTool.FittingDataSourceType source)
+        public void CalibratesTheCurrentLightingFromAllLayers(Cali3DTool.FittingDataSourceType source)
         {
             Cali3DTool tool = Calibration.MakeTool(source);
             tool.AutoCompensateCyclePhase();
@@ -118,7 +118,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J5_KeepsOneParameterSetPerUnwrappingSolution()
+        public void KeepsOneParameterSetPerUnwrappingSolution()
         {
             Cali3DTool tool = Calibration.MakeCalibratedTool();
             int index;
@@ -136,7 +136,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J9_VerifiesTheCurrentLightingsCalibrationAndTheImageSize()
+        public void VerifiesTheCurrentLightingsCalibrationAndTheImageSize()
         {
             Cali3DTool tool = Calibration.MakeCalibratedTool();
 
@@ -150,7 +150,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J10_ExportsPhaseAndHeightOfSamplePixelsAndAppends()
+        public void ExportsPhaseAndHeightOfSamplePixelsAndAppends()
         {
             Cali3DTool tool = Calibration.MakeCalibratedTool();
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -9,7 +9,7 @@ namespace PrineVia.Calibration3D.Tests
     public class FittingLayerTests
     {
         [Fact]
-        public void J2_AveragesTheUnwrappedPhaseOverTheWholeImage()
+        public void AveragesTheUnwrappedPhaseOverTheWholeImage()
         {
             Cali3DTool tool = Calibration.MakeFlatTool(3, 2, 1);
             FittingLayer layer = tool.FittingLayerColl[0];
@@ -61,7 +61,7 @@ namespace PrineVia.Calibration3D.Tests
         }
 
         [Fact]
-        public void J11_ReadsThePhaseShiftsInDegrees()
+        public void ReadsThePhaseShiftsInDegrees()
         {
             FittingLayer layer = new FittingLayer(2, 2);
             layer.PhaseShifts = new float[] { 1, (float)(-Math.PI / 2), 0, (float)Math.PI, (float)(Math.PI / 2) };
