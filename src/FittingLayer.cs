@@ -51,7 +51,7 @@ namespace PrineVia.Calibration3D
             {
                 double phaseShift = PhaseShifts[1];
                 if (phaseShift < 0) phaseShift += 2 * Math.PI;
-                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3); ;
+                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3);
             }
         }
         public double PhaseShift3rd
@@ -60,7 +60,7 @@ namespace PrineVia.Calibration3D
             {
                 double phaseShift = PhaseShifts[2];
                 if (phaseShift < 0) phaseShift += 2 * Math.PI;
-                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3); ;
+                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3);
             }
         }
         public double PhaseShift4th
@@ -69,7 +69,7 @@ namespace PrineVia.Calibration3D
             {
                 double phaseShift = PhaseShifts[3];
                 if (phaseShift < 0) phaseShift += 2 * Math.PI;
-                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3); ;
+                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3);
             }
         }
         public double PhaseShift5th
@@ -78,7 +78,7 @@ namespace PrineVia.Calibration3D
             {
                 double phaseShift = PhaseShifts[4];
                 if (phaseShift < 0) phaseShift += 2 * Math.PI;
-                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3); ;
+                return Math.Round(phaseShift / (2 * Math.PI) * 360, 3);
             }
         }
         /// <summary>
@@ -431,17 +431,17 @@ namespace PrineVia.Calibration3D
                             // borders.
                             surfaceFit.FitFromSamplesRectArea(subCompensatedUnwrappedPhase, subWidth, subHeight, xSampleCount, ySampleCount);
                             // write fitted values back into the full image
-                            int relatedWidth;
+                            int relativeWidth;
                             for (int h = startHeight; h < endHeight; h++)
                             {
                                 // Local column restarts at 0 on each row. Fitted coordinates are
                                 // relative to the sub-grid's top-left corner, not the full image.
-                                relatedWidth = 0;
+                                relativeWidth = 0;
                                 for (int w = startWidth; w < endWidth; w++)
                                 {
                                     // Writes back with the full-image stride so only this grid's
                                     // pixels in the output are overwritten.
-                                    this.CompensatedUnwrappedPhaseFromFitting[h * Width + w] = (float)(surfaceFit.GetHeight(relatedWidth++, h - startHeight));
+                                    this.CompensatedUnwrappedPhaseFromFitting[h * Width + w] = (float)(surfaceFit.GetHeight(relativeWidth++, h - startHeight));
                                 }
                             }
                         }   // end for j
