@@ -218,7 +218,7 @@ namespace PrineVia.Calibration3D
             check = (null != folderPath);
             if (!check)
             {
-                throw new ArgumentNullException(string.Format("folderPath is null!"));
+                throw new ArgumentNullException("folderPath is null!");
             }
 
             check = Directory.Exists(folderPath);
@@ -334,7 +334,7 @@ namespace PrineVia.Calibration3D
 
         public static void VerifyCali3DParm(Cali3DParm cali3DParm)
         {
-            int phaseToHeiparmIndexHtCount;
+            int phaseToHeightParmIndexHtCount;
             bool check;
             string htKey;
 
@@ -370,15 +370,15 @@ namespace PrineVia.Calibration3D
                  cali3DParm.ErrorInfo));
             }
 
-            phaseToHeiparmIndexHtCount = cali3DParm.PhaseToHeightParmIndexHt.Count;
+            phaseToHeightParmIndexHtCount = cali3DParm.PhaseToHeightParmIndexHt.Count;
             // The list and the index table must have the same number of entries, and every entry's
             // Description must be a key of the table.
-            check = (cali3DParm.PhaseToHeightParmList.Count == phaseToHeiparmIndexHtCount);
+            check = (cali3DParm.PhaseToHeightParmList.Count == phaseToHeightParmIndexHtCount);
             if (!check)
             {
                 cali3DParm.ErrorInfo = string.Format("cali3DParm.PhaseToHeightParmList.Count:{0}" +
                                                      "is not equal to PhaseToHeightParmIndexHt.Count:{1}",
-    cali3DParm.PhaseToHeightParmList.Count, phaseToHeiparmIndexHtCount);
+    cali3DParm.PhaseToHeightParmList.Count, phaseToHeightParmIndexHtCount);
                 throw new ArgumentNullException(string.Format("\r\nClass: {0}\r\nMethod: {1}!\r\nDetail: {2}",
                  MethodBase.GetCurrentMethod().DeclaringType.Name,
                  MethodBase.GetCurrentMethod().Name,
@@ -405,7 +405,7 @@ namespace PrineVia.Calibration3D
             {
                 // The counts are already proven equal, so looping to the table count covers every
                 // list entry.
-                for (int i = 0; i < phaseToHeiparmIndexHtCount; i++)
+                for (int i = 0; i < phaseToHeightParmIndexHtCount; i++)
                 {
                     cali3DParm.PhaseToHeightParmList[i].Verify();
                 }
