@@ -57,7 +57,7 @@ namespace PrineVia.Calibration3D
         private int _fittingLayerDist = 100;
 
         /// <summary>
-        /// Interval to check pahse(s)
+        /// Interval to check phase(s)
         /// </summary>
         public int SamplingStepToGetPhaseAvg = 10;
 
@@ -81,7 +81,7 @@ namespace PrineVia.Calibration3D
         public Cali3DParm[] Cali3DParmArr = null;
 
         /// <summary>
-        /// 3D标定参数torage index dict
+        /// 3D标定参数storage index dict
         /// </summary>
         public Hashtable Cali3DParmIndexHt = null;
 
@@ -478,8 +478,8 @@ namespace PrineVia.Calibration3D
                 else
                 {
                     //表示切换了Unwrapping algorithm，那么需要建立新的参数数据
-                    PhaseToHeightParm _capableParmTemp = new PhaseToHeightParm(FovWidth, FovHeight, UnwrappingSettings.Cali3dSolutionDescription);
-                    Cali3DParmArr[_cali3dParmArrIndex].PhaseToHeightParmList.Add(_capableParmTemp);
+                    PhaseToHeightParm _phaseToHeightParmTemp = new PhaseToHeightParm(FovWidth, FovHeight, UnwrappingSettings.Cali3dSolutionDescription);
+                    Cali3DParmArr[_cali3dParmArrIndex].PhaseToHeightParmList.Add(_phaseToHeightParmTemp);
                     phaseToHeightParmIndex = Cali3DParmArr[_cali3dParmArrIndex].PhaseToHeightParmList.Count - 1;
                     Cali3DParmArr[_cali3dParmArrIndex].PhaseToHeightParmIndexHt.Add(UnwrappingSettings.Cali3dSolutionDescription, phaseToHeightParmIndex);
                 }
@@ -602,7 +602,7 @@ namespace PrineVia.Calibration3D
                 int _caliParmArrIndex = (int)this.Cali3DParmIndexHt[this.CurrentPMP3DLighting];
                 if (null == Cali3DParmArr[_caliParmArrIndex])
                 {
-                    throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, string.Format("Cali3DParm array can not be null!", _caliParmArrIndex)));
+                    throw new ArgumentException(string.Format("Class: {0}\r\nMethod: {1}!\r\nDetail: {2}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, "Cali3DParm array can not be null!"));
                 }
 
                 int _phaseToHeightParmIndex;
@@ -718,7 +718,7 @@ namespace PrineVia.Calibration3D
         }
 
         /// <summary>
-        /// Same karnel of each layer has big difference on unwrapped phase, so we need to adjust this difference
+        /// Same kernel of each layer has big difference on unwrapped phase, so we need to adjust this difference
         /// </summary>
         public void AutoCompensateCyclePhase()
         {
