@@ -331,11 +331,13 @@ namespace PrineVia.Calibration3D
                 // One grid, slot 0, when the grids are not independent.
                 int indpRowCnt = _unwrappingSetting.IsGridIndependant ? _unwrappingSetting.IndependantGridRowCnt : 1;
                 int indpColCnt = _unwrappingSetting.IsGridIndependant ? _unwrappingSetting.IndependantGridColCnt : 1;
+                int indpGridHeight = Height / indpRowCnt;
+                int indpGridWidth = Width / indpColCnt;
                 for (int pixelIdx = 0; pixelIdx < UnwrappedPhase.Length; pixelIdx++)
                 {
                     // Adds the cycle phase value of the pixel's own grid, with the grid bounds of
                     // CalcUnwrappedPhaseAvg: the remainder goes to the last grid row and column.
-                    int independentGridIdx = Math.Min(pixelIdx / Width / (Height / indpRowCnt), indpRowCnt - 1) * indpColCnt + Math.Min(pixelIdx % Width / (Width / indpColCnt), indpColCnt - 1);
+                    int independentGridIdx = Math.Min(pixelIdx / Width / indpGridHeight, indpRowCnt - 1) * indpColCnt + Math.Min(pixelIdx % Width / indpGridWidth, indpColCnt - 1);
                     CompensatedUnwrappedPhase[pixelIdx] = UnwrappedPhase[pixelIdx] + CompensatedCyclePhaseVal[independentGridIdx];
                 }   // end for pixelIdx
             }
